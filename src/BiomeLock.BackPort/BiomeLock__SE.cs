@@ -85,7 +85,8 @@ namespace BiomeLock
                 { Heightmap.Biome.Plains, "defeated_dragon" },
                 { Heightmap.Biome.Mistlands, "defeated_goblinking" },
                 { Heightmap.Biome.Ocean, "defeated_queen" },
-                { Heightmap.Biome.AshLands, "defeated_fader" }
+                { Heightmap.Biome.AshLands, "defeated_queen" },
+                { Heightmap.Biome.DeepNorth, "defeated_fader" }
             };
 
         private static bool IsInactiveState(Player p) =>
@@ -1054,6 +1055,7 @@ namespace BiomeLock
             {
                 if (__instance != Player.m_localPlayer) return;
                 ApplyRestrictedMist(Time.deltaTime);
+                UpdateBroadcast();
             }
         }
 

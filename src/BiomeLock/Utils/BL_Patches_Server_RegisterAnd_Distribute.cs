@@ -28,7 +28,7 @@ namespace BiomeLock
         {
             try
             {
-                string keyLower = BiomeLockPrivateKeys.NormalizeKey(name);
+                string keyLower = BiomeLockKeys.NormalizeKey(name);
                 if (keyLower.Length == 0)
                     return;
 
