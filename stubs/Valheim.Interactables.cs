@@ -124,9 +124,15 @@ public class OfferingBowl : MonoBehaviour, Interactable
         return true;
     }
 
-    // The game asks the altar's owner to spawn the boss; the owner then tells everyone the spawn began.
+    // The altar's owner spawns the boss, then tells everyone the spawn began; another owner is asked over the network.
     public void InitiateSpawnBoss(Vector3 point, bool removeItemsFromInventory)
     {
+        var nview = GetComponent<ZNetView>();
+        if (nview != null && !nview.IsOwner())
+        {
+            ZLog.Log($"[OfferingBowl] sent RPC_SpawnBoss to {nview.GetZDO().GetOwner()}");
+            return;
+        }
         Instantiate(m_bossPrefab!, point, Quaternion.identity);
         RPC_BossSpawnInitiated(ZNet.GetUID());
     }

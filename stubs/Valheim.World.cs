@@ -368,7 +368,7 @@ public class Terminal : MonoBehaviour
         public ConsoleEventArgs(string line, Terminal context)
         {
             FullLine = line;
-            Args = line.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+            Args = line.Split(' ');
             Context = context;
         }
 
@@ -408,8 +408,8 @@ public class Terminal : MonoBehaviour
 
     public void TryRunCommand(string text, bool silentFail = false, bool skipAllowedCheck = false)
     {
-        var args = new ConsoleEventArgs(text.Trim(), this);
-        if (args.Length == 0) return;
+        var args = new ConsoleEventArgs(text.TrimStart(), this);
+        if (args[0].Length == 0) return;
         if (commands.TryGetValue(args[0].ToLower(), out var command)) command.RunAction(args);
         else if (!silentFail) AddString("Unknown command: " + args[0]);
     }
