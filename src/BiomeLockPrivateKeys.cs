@@ -34,7 +34,7 @@ namespace BiomeLock
 
         private static void SaveKeysToPlayer()
         {
-            Player player = Player.m_localPlayer;
+            Player? player = Player.m_localPlayer;
             if (player == null)
                 return;
 
@@ -86,7 +86,7 @@ namespace BiomeLock
             if (sender == ZNet.GetUID())
                 return true;
 
-            ZNetPeer peer = ZNet.instance.GetPeer(sender);
+            ZNetPeer? peer = ZNet.instance.GetPeer(sender);
             return peer != null && ZNet.instance.m_adminList.Contains(peer.m_socket.GetHostName());
         }
 
@@ -119,7 +119,7 @@ namespace BiomeLock
 
         private static void RPC_BL_SendPrivateKeys(long sender, long askerUid)
         {
-            Player player = Player.m_localPlayer;
+            Player? player = Player.m_localPlayer;
             if (player != null)
                 ZRoutedRpc.instance.InvokeRoutedRPC(askerUid, "BL_ShowPrivateKeys", player.GetPlayerName(), string.Join(", ", SortedKeys()));
         }
@@ -136,7 +136,7 @@ namespace BiomeLock
         // The boss's defeat key goes to every player in the fight area around the local player, each through its own peer.
         internal static void ClientDistributeBossPrivateKey(string globalKey)
         {
-            Player local = Player.m_localPlayer;
+            Player? local = Player.m_localPlayer;
             if (local == null || ZRoutedRpc.instance == null)
                 return;
 

@@ -32,7 +32,6 @@ namespace BepInEx
     {
         public BepInPlugin Metadata { get; internal set; } = null!;
         public BaseUnityPlugin Instance { get; internal set; } = null!;
-        public string Location { get; internal set; } = "";
     }
 
     public abstract class BaseUnityPlugin : MonoBehaviour
@@ -40,7 +39,7 @@ namespace BepInEx
         protected BaseUnityPlugin()
         {
             var metadata = GetType().GetCustomAttribute<BepInPlugin>();
-            Info = new PluginInfo { Metadata = metadata, Instance = this, Location = GetType().Assembly.Location };
+            Info = new PluginInfo { Metadata = metadata, Instance = this };
             Logger = new ManualLogSource(metadata.Name);
             Config = new ConfigFile(Path.Combine(Paths.ConfigPath, metadata.GUID + ".cfg"), false, metadata);
         }
@@ -122,14 +121,9 @@ namespace BepInEx.Configuration
 
     public sealed class ConfigDescription
     {
-        public ConfigDescription(string description, AcceptableValueBase? acceptableValues = null, params object[] tags)
-        {
-            Description = description;
-            Tags = tags;
-        }
+        public ConfigDescription(string description, AcceptableValueBase? acceptableValues = null, params object[] tags) => Description = description;
 
         public string Description { get; }
-        public object[] Tags { get; }
     }
 
     public abstract class ConfigEntryBase
@@ -169,8 +163,6 @@ namespace BepInEx.Configuration
         internal ConfigEntry(ConfigFile file, string section, string key, T defaultValue, ConfigDescription description)
             : base(file, section, key, typeof(T), defaultValue!, description) => m_value = defaultValue;
 
-        public event EventHandler? SettingChanged;
-
         public T Value
         {
             get => m_value;
@@ -178,7 +170,6 @@ namespace BepInEx.Configuration
             {
                 if (Equals(m_value, value)) return;
                 m_value = value;
-                SettingChanged?.Invoke(this, EventArgs.Empty);
                 ConfigFile.OnSettingChanged();
             }
         }
@@ -202,7 +193,6 @@ namespace BepInEx.Configuration
 
         public string ConfigFilePath { get; }
         public bool SaveOnConfigSet { get; set; } = true;
-        public event EventHandler? ConfigReloaded;
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription? configDescription = null)
         {
@@ -233,7 +223,6 @@ namespace BepInEx.Configuration
             foreach (var entry in m_entries)
                 if (m_orphaned.TryGetValue(entry.Section + "\n" + entry.Key, out var text)) entry.SetSerializedValue(text);
             SaveOnConfigSet = save;
-            ConfigReloaded?.Invoke(this, EventArgs.Empty);
         }
 
         public void Save()

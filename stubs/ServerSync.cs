@@ -14,22 +14,15 @@ namespace ServerSync
     public sealed class SyncedConfigEntry<T> : OwnConfigEntryBase
     {
         public SyncedConfigEntry(ConfigEntry<T> sourceConfig) => BaseConfig = sourceConfig;
-        public T Value => ((ConfigEntry<T>)BaseConfig).Value;
     }
 
     public sealed class ConfigSync
     {
-        public static readonly List<ConfigSync> configSyncs = new List<ConfigSync>();
         public readonly List<OwnConfigEntryBase> allConfigs = new List<OwnConfigEntryBase>();
         public OwnConfigEntryBase? lockedConfig;
 
-        public ConfigSync(string name)
-        {
-            Name = name;
-            configSyncs.Add(this);
-        }
+        public ConfigSync(string name) { }
 
-        public string Name { get; }
         public string? DisplayName;
         public string? CurrentVersion;
         public string? MinimumRequiredVersion;

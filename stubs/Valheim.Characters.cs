@@ -38,7 +38,7 @@ public class SEMan
 
 public class Skills : MonoBehaviour
 {
-    public enum SkillType { None = 0, Swords = 1, Axes = 7, Bows = 8, Run = 102, All = 999 }
+    public enum SkillType { None = 0, Swords = 1, All = 999 }
 
     public class Skill
     {
@@ -92,7 +92,6 @@ public class ItemDrop : MonoBehaviour, Interactable
 
     public class SharedData
     {
-        public string m_name = "";
         public Attack m_attack = new Attack();
     }
 

@@ -367,13 +367,11 @@ public class Terminal : MonoBehaviour
     {
         public ConsoleEventArgs(string line, Terminal context)
         {
-            FullLine = line;
             Args = line.Split(' ');
             Context = context;
         }
 
         public string[] Args;
-        public string FullLine;
         public Terminal Context;
         public int Length => Args.Length;
         public string this[int i] => Args[i];

@@ -14,7 +14,7 @@ namespace BiomeLock
                 return;
 
             _pending = false;
-            BiomeLock_SE.ApplyOrRemove(Player.m_localPlayer);
+            BiomeLock_SE.ApplyOrRemove(Player.m_localPlayer!);
         }
     }
 }
