@@ -24,26 +24,13 @@ namespace UnityEngine
         public override bool Equals(object? other) => other is Object o ? this == o : other is null && this == null;
         public override int GetHashCode() => base.GetHashCode();
 
-        public static T Instantiate<T>(T original) where T : Object => (T)Clone(original, null);
-        public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Clone(original, parent);
+        // Only GameObjects are instantiated here.
+        public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)(Object)Clone((original as GameObject)!, parent);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
         {
-            var clone = Clone(original, null);
-            (clone as GameObject ?? (clone as Component)?.gameObject)!.transform.position = position;
-            return (T)clone;
-        }
-
-        static Object Clone(Object original, Transform? parent)
-        {
-            if (original is Component c)
-                return Clone(c.gameObject, parent).GetComponent(c.GetType())!;
-            if (original is not GameObject go)
-            {
-                var copy = (Object)original.MemberwiseClone();
-                copy.name = original.name + "(Clone)";
-                return copy;
-            }
-            return Clone(go, parent);
+            var clone = Clone((original as GameObject)!, null);
+            clone.transform.position = position;
+            return (T)(Object)clone;
         }
 
         static GameObject Clone(GameObject go, Transform? parent)
