@@ -176,12 +176,13 @@ namespace UnityEngine
     public class MonoBehaviour : Behaviour
     {
         static readonly List<MonoBehaviour> s_live = new List<MonoBehaviour>();
-        readonly List<IEnumerator> m_coroutines = new List<IEnumerator>();
+        List<IEnumerator> m_coroutines = new List<IEnumerator>();
 
         internal static IEnumerable<MonoBehaviour> All() => s_live.ToArray().Where(b => b);
 
         internal void Wake()
         {
+            m_coroutines = new List<IEnumerator>();
             s_live.Add(this);
             Send("Awake");
         }
