@@ -90,6 +90,9 @@ namespace BiomeLock
             return peer != null && ZNet.instance.m_adminList.Contains(peer.m_socket.GetHostName());
         }
 
+        // Client side: only the server's relay, or the local player itself, may remove, reset or list the keys.
+        private static bool IsServerOrSelf(long sender) => sender == ZNet.GetUID() || sender == ZRoutedRpc.instance.GetServerPeerID();
+
         private static void RPC_BL_SetPrivateKey(long sender, string key)
         {
             string privateKey = BiomeLockKeys.ToPrivateKey(key);
@@ -103,7 +106,7 @@ namespace BiomeLock
         private static void RPC_BL_RemovePrivateKey(long sender, string key)
         {
             string privateKey = BiomeLockKeys.ToPrivateKey(key);
-            if (!PrivateKeys.Remove(privateKey))
+            if (!IsServerOrSelf(sender) || !PrivateKeys.Remove(privateKey))
                 return;
 
             SaveKeysToPlayer();
@@ -112,6 +115,9 @@ namespace BiomeLock
 
         private static void RPC_BL_ResetPrivateKeys(long sender)
         {
+            if (!IsServerOrSelf(sender))
+                return;
+
             PrivateKeys.Clear();
             SaveKeysToPlayer();
             BiomeLockAPI.RaisePrivateKeysReset();
@@ -120,7 +126,7 @@ namespace BiomeLock
         private static void RPC_BL_SendPrivateKeys(long sender, long askerUid)
         {
             Player? player = Player.m_localPlayer;
-            if (player != null)
+            if (player != null && IsServerOrSelf(sender))
                 ZRoutedRpc.instance.InvokeRoutedRPC(askerUid, "BL_ShowPrivateKeys", player.GetPlayerName(), string.Join(", ", SortedKeys()));
         }
 

@@ -119,6 +119,13 @@ namespace BiomeLock.Tests
             ZRoutedRpc.instance.HandleRoutedRPC(uid, "BL_ServerSetPrivateKey", "bl_defeated_gdking", ZNet.GetUID());
             ZNet.instance.m_adminList.Remove("steam_5");
             Assert.Contains("bl_defeated_gdking", BiomeLockPrivateKeys.PrivateKeys);
+
+            // Straight to this player's peer, past the relay: refused.
+            ZRoutedRpc.instance.HandleRoutedRPC(uid, "BL_RemovePrivateKey", "bl_defeated_gdking");
+            ZRoutedRpc.instance.HandleRoutedRPC(uid, "BL_ResetPrivateKeys");
+            ZRoutedRpc.instance.HandleRoutedRPC(uid, "BL_SendPrivateKeys", uid);
+            Assert.Contains("bl_defeated_gdking", BiomeLockPrivateKeys.PrivateKeys);
+            Assert.DoesNotContain("BL_ShowPrivateKeys", NewLog);
             UnityEngine.Object.Destroy(sigrid.gameObject);
         }
 
