@@ -444,7 +444,7 @@ namespace BiomeLock
             RenderSettings.fogMode     = FogMode.ExponentialSquared;
             RenderSettings.fogColor    = Color.Lerp(RenderSettings.fogColor, RestrictedMistColor, a);
             RenderSettings.fogDensity  = Mathf.Lerp(originalDensity,
-                                            Mathf.Max(originalDensity, 0.25f), a);
+                                            Mathf.Max(originalDensity, RestrictedMistExtraDensity), a);
             Shader.SetGlobalColor(SunFogColor,
                 Color.Lerp(envMan.GetSunFogColor(), RestrictedMistColor, a));
 
@@ -738,7 +738,7 @@ namespace BiomeLock
             return BiomeLockKeys.MissingProgressionKey(key);
         }
 
-        internal static readonly int SE_HASH = "SE_BiomeLock".GetStableHashCode();
+        internal static readonly int SE_HASH = SE_NAME.GetStableHashCode();
         internal const string SE_NAME = "SE_BiomeLock";
         private static Sprite? _icon;
 

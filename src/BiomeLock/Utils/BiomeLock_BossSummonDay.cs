@@ -132,7 +132,7 @@ namespace BiomeLock
         [HarmonyPatch(typeof(OfferingBowl), "InitiateSpawnBoss")]
         private static class Patch_OfferingBowl_InitiateSpawnBoss
         {
-            [HarmonyPriority(200)]
+            [HarmonyPriority(Priority.Low)]
             private static bool Prefix(OfferingBowl __instance)
             {
                 try

@@ -116,7 +116,7 @@ namespace BiomeLock
         [HarmonyPatch(typeof(OfferingBowl), "InitiateSpawnBoss")]
         private static class Patch_OfferingBowl_InitiateSpawnBoss
         {
-            [HarmonyPriority(100)]
+            [HarmonyPriority(Priority.VeryLow)]
             private static bool Prefix(OfferingBowl __instance)
             {
                 try
