@@ -33,9 +33,8 @@ namespace BiomeLock
                    stand.m_visualItemDrop == null ||
                    stand.m_orientationSettings.Count <= 1;
         }
-        
-        [HarmonyPatch(typeof(ItemStand), "Interact")]
 
+        [HarmonyPatch(typeof(ItemStand), "Interact")]
         private static class Patch_ItemStand_Interact
         {
             [HarmonyPriority(Priority.VeryLow)]

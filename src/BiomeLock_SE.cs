@@ -1110,7 +1110,7 @@ namespace BiomeLock
                 {
                     if (player == null || ShouldBlockAtPosition(player, point)) continue;
                     if (Vector3.Distance(player.transform.position, point) >= range) continue;
-                    float noise = ((Character)player).GetNoiseRange();
+                    float noise = player.GetNoiseRange();
                     if (range <= noise && noise >= minNoise) { __result = true; break; }
                 }
                 return false;
@@ -1256,10 +1256,10 @@ namespace BiomeLock
                 if (local == null || character != local || __instance == null) return true;
 
                 if (!TryGetTraderRule(GetTraderPrefabName(__instance),
-                        out var key, out var full)) return true;
+                        out var key, out var blockedToken)) return true;
                 if (BiomeLockKeys.HasProgressionKey(key)) return true;
 
-                string msg = Localization.instance.Localize(full);
+                string msg = Localization.instance.Localize(blockedToken);
                 if (msg.IndexOf('$') >= 0) msg = Localization.instance.Localize(msg);
                 if (MessageHud.instance != null && !string.IsNullOrEmpty(msg))
                     MessageHud.instance.ShowMessage(

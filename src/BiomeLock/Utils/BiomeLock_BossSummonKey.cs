@@ -75,8 +75,8 @@ namespace BiomeLock
                 // Day check comes first.
                 if (BiomeLock_BossSummonDay.ShouldBlock(
                     bowl,
-                    out int _requiredDay,
-                    out int _currentDay))
+                    out _,
+                    out _))
                     return false;
 
                 string bossPrefabName = GetPrefabNameSafe(bowl.m_bossPrefab);
